@@ -1,0 +1,8 @@
+namespace Server;
+
+public class ChatMessage
+{
+    public string Timestamp;
+    public string Owner;
+    public string Text;
+}

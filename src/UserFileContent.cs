@@ -1,0 +1,6 @@
+namespace Server;
+
+public class UserFileContent
+{
+    public int Score;
+}
