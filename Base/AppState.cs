@@ -1,0 +1,6 @@
+namespace Base;
+
+public class AppState
+{
+    public static bool IsDeveloperMode;
+}

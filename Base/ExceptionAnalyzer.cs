@@ -1,0 +1,36 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Base;
+
+public class AnalyzeResult
+{
+    public string Text;
+    /// <summary>
+    /// The code of the first SocketException in the chain, e.g. 10054 for a connection reset by
+    /// the peer; 0 when there is none.
+    /// </summary>
+    public int SocketErrorCode;
+}
+
+public class ExceptionAnalyzer
+{
+    /// <summary>
+    /// Describes the exception and its inner ones: type, message and stack of each.
+    /// </summary>
+    public static AnalyzeResult Analyze(Exception e)
+    {
+        AnalyzeResult result = new AnalyzeResult();
+        StringBuilder text = new StringBuilder();
+        for (Exception exception = e; exception != null; exception = exception.InnerException)
+        {
+            text.AppendLine($"{exception.GetType().FullName}: {exception.Message}");
+            text.AppendLine(exception.StackTrace);
+            if (exception is SocketException socketException && result.SocketErrorCode == 0)
+                result.SocketErrorCode = (int)socketException.SocketErrorCode;
+        }
+        result.Text = text.ToString();
+        return result;
+    }
+}
