@@ -50,14 +50,14 @@ public sealed class ServerProcess : IDisposable
     public void WriteScoreFile(long userId, int score) => File.WriteAllBytes(Path.Combine(DataDir, $"User{userId}.txt"), BitConverter.GetBytes(score));
 
     /// <summary>
-    /// Starts the server with the certificate and the given options, and waits for the text in its log.
+    /// Starts the server with the given options, else the certificate, and waits for the text in its log.
     /// </summary>
     public ServerProcess Start(string waitFor, params string[] options)
     {
         publicIPService = Process.Start(new ProcessStartInfo("python3", $"\"{RepositoryFile("stubs/public_ip_service.py")}\" 0") { RedirectStandardOutput = true });
         string port = publicIPService.StandardOutput.ReadLine();
         ProcessStartInfo startInfo = new("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardInput = true };
-        foreach (string argument in new[] { "Server.dll", $"CertPath={CertPath}", $"CertPassword={CertPassword}" }.Concat(options))
+        foreach (string argument in options.Prepend("Server.dll").Append($"CertPath={CertPath}").Append($"CertPassword={CertPassword}"))
             startInfo.ArgumentList.Add(argument);
         startInfo.Environment["PUBLIC_IP_SERVICE_URL"] = $"http://127.0.0.1:{port}/";
         startInfo.Environment["SERVER_DDNS_HOSTNAME"] = "localhost";
