@@ -106,8 +106,8 @@ public class GateThread
 
                         streamContext.Write(loginDownSpark);
 
-                        streamContext.PreventDisposal = true; // Then the speed thread owns the context.
                         DataBase.StartSpeedThread(userId, streamContext);
+                        streamContext = null; // Then the speed thread owns the context.
                     } 
                 }
             }
