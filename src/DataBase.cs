@@ -472,7 +472,11 @@ namespace Server
         public static void ResetAllUserScores()
         {
             lock (SyncObject)
+            {
                 ForEachUserCreateAInitialUserFile(true);
+                foreach (UserFileContent content in UserFileTable.Values)
+                    content.Score = 0;
+            }
         }
 
         #endregion
