@@ -9,7 +9,7 @@ public class RouterService
     /// The web service that answers with the address a request comes from; the setting
     /// PUBLIC_IP_SERVICE_URL points it elsewhere.
     /// </summary>
-    public static string PublicIPServiceUrl = Environment.GetEnvironmentVariable("PUBLIC_IP_SERVICE_URL") ?? "https://api.ipify.org";
+    private static readonly string PublicIPServiceUrl = Environment.GetEnvironmentVariable("PUBLIC_IP_SERVICE_URL") ?? "https://api.ipify.org";
 
     /// <summary>
     /// Returns the address this machine is seen from, as the public-IP service tells it.

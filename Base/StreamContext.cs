@@ -89,17 +89,16 @@ public class StreamContext : IDisposable
     /// <summary>
     /// Fills the spark with the next one received; throws when the peer has closed the stream.
     /// </summary>
-    public void Read<T>(ref T spark)
+    public void Read<T>(ref T spark) where T : class
     {
         Stream.ReadExactly(ReadBuffer, 0, 4);
         int length = BinaryPrimitives.ReadInt32LittleEndian(ReadBuffer);
         Stream.ReadExactly(ReadBuffer, 0, length);
         using BinaryReader reader = new BinaryReader(new MemoryStream(ReadBuffer, 0, length));
-        object boxed = spark;
         foreach (FieldInfo field in Fields<T>())
         {
             Type type = field.FieldType;
-            field.SetValue(boxed,
+            field.SetValue(spark,
                 type == typeof(bool) ? reader.ReadBoolean() :
                 type == typeof(byte) ? reader.ReadByte() :
                 type == typeof(int) ? reader.ReadInt32() :
@@ -107,7 +106,6 @@ public class StreamContext : IDisposable
                 type == typeof(string) ? reader.ReadString() :
                 Enumerable.Range(0, reader.ReadInt32()).Select(_ => reader.ReadString()).ToArray());
         }
-        spark = (T)boxed;
     }
 
     private static FieldInfo[] Fields<T>()

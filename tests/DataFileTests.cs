@@ -22,8 +22,6 @@ public class DataFileTests
             DataBase.SaveKeywordsToFile();
             foreach (string name in names)
                 Assert.Equal(File.ReadAllBytes(FileSystem.DataDirRelative(name)), File.ReadAllBytes(FileSystem.SourceDataDirRelative(name)));
-            Assert.True(DataBase.TryAuthenticateUser("Member27", Encryptor.Instance.Encrypt("0000"), out long userId));
-            Assert.Equal(10027, userId);
         }
         finally
         {

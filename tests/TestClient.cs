@@ -38,7 +38,7 @@ public sealed class TestClient : IDisposable
         StreamContext = new StreamContext(stream);
     }
 
-    public T Read<T>() where T : new()
+    public T Read<T>() where T : class, new()
     {
         T spark = new();
         StreamContext.Read(ref spark);
