@@ -19,8 +19,6 @@ namespace Server.Tests;
 public sealed class ServerProcess : IDisposable
 {
     public const string CertPassword = "test";
-    private static readonly Lazy<string> certPath = new(CreateCertificate);
-    public static string CertPath => certPath.Value;
 
     public readonly string Folder = Directory.CreateTempSubdirectory("server").FullName;
     private readonly List<string> lines = new();
@@ -38,7 +36,7 @@ public sealed class ServerProcess : IDisposable
     public string DataDir => Path.Combine(Folder, "Data");
     public string Log { get { lock (lines) return string.Join("\n", lines); } }
 
-    public static string RepositoryFile(string name)
+    private static string RepositoryFile(string name)
     {
         DirectoryInfo directory = new(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(directory.FullName, name)))
@@ -50,14 +48,17 @@ public sealed class ServerProcess : IDisposable
     public void WriteScoreFile(long userId, int score) => File.WriteAllBytes(Path.Combine(DataDir, $"User{userId}.txt"), BitConverter.GetBytes(score));
 
     /// <summary>
-    /// Starts the server with the given options, else the certificate, and waits for the text in its log.
+    /// Starts the server with the given options and a certificate made here (an option CertPath
+    /// comes first and wins), and waits for the text in its log.
     /// </summary>
     public ServerProcess Start(string waitFor, params string[] options)
     {
+        string certPath = Path.Combine(Folder, "Server1.pfx");
+        CreateCertificate(certPath);
         publicIPService = Process.Start(new ProcessStartInfo("python3", $"\"{RepositoryFile("stubs/public_ip_service.py")}\" 0") { RedirectStandardOutput = true });
         string port = publicIPService.StandardOutput.ReadLine();
         ProcessStartInfo startInfo = new("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardInput = true };
-        foreach (string argument in options.Prepend("Server.dll").Append($"CertPath={CertPath}").Append($"CertPassword={CertPassword}"))
+        foreach (string argument in options.Prepend("Server.dll").Append($"CertPath={certPath}").Append($"CertPassword={CertPassword}"))
             startInfo.ArgumentList.Add(argument);
         startInfo.Environment["PUBLIC_IP_SERVICE_URL"] = $"http://127.0.0.1:{port}/";
         startInfo.Environment["SERVER_DDNS_HOSTNAME"] = "localhost";
@@ -76,14 +77,12 @@ public sealed class ServerProcess : IDisposable
         Assert.Contains(text, Log);
     }
 
-    private static string CreateCertificate()
+    private static void CreateCertificate(string path)
     {
         using RSA rsa = RSA.Create(2048);
         CertificateRequest request = new("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        string path = Path.Combine(Directory.CreateTempSubdirectory("cert").FullName, "Server1.pfx");
         File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx, CertPassword));
-        return path;
     }
 
     public void Dispose()
