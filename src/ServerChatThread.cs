@@ -123,82 +123,85 @@ public class ServerChatThread : UserThread
                     running = false;
                 }
                 
-                // Check if active-user-count # has changed
-                if (DataBase.GameData.IsStarted && DataBase.GameData.PlayerCount != chatDownSpark.ActiveUserCount)
+                lock (DataBase.SyncObject) // the game state is shared by all chat threads
                 {
-                    DataBase.GameData.Reset();
+                    // Check if active-user-count # has changed
+                    if (DataBase.GameData.IsStarted && DataBase.GameData.PlayerCount != chatDownSpark.ActiveUserCount)
+                    {
+                        DataBase.GameData.Reset();
                     
-                    DataBase.EnqueueTechnicalIssueData(TechnicalIssues.UserCountChange);
+                        DataBase.EnqueueTechnicalIssueData(TechnicalIssues.UserCountChange);
                     
-                    Logger.Log("Enqueued a TechnicalIssue data.");
-                }
+                        Logger.Log("Enqueued a TechnicalIssue data.");
+                    }
 
-                if (chatUpSpark.ContainsChatMessage)
-                {
-                    DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
-                        chatUpSpark.ChatMessage_Text);
-                }
-                
-                if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameStart)
-                {
-                    DataBase.GameData.Reset();
-                    if (DataBase.GameData.CanStart())
+                    if (chatUpSpark.ContainsChatMessage)
                     {
-                        DataBase.GameData.Start();
-                        DataBase.EnqueueChatMessageFrom(DataBase.ServerUserId, DateTime.Now.ToString("HH:mm"),
-                            LD.NewGameStarts);
-                        DataBase.EnqueueGameStartData(DataBase.GameData.PlayerCount, DataBase.GameData.MovingPlayerIndex,
-                            DataBase.GameData.Progress, DataBase.GameData.SearchWord, DataBase.GameData.ImposterPlayerId);
-                    } 
-                    else
-                    {
-                        Logger.Log($"Can not start a game.");
-                    }
-                }
-                else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.MatchStart)
-                {
-                    DataBase.ResetAllUserScores();
-                    Logger.Log($"All user files were reset. Setting back the score.");
-                    
-                    DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
-                        LD.ANewMatchStarts);
-                    
-                    /* Notify the other clients that a new match starts with 0 points,
-                     * otherwise these clients would show old scores for a short time.
-                     */
-                    DataBase.EnqueueMatchData();
-                }
-                else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameWord) // Got a new KeyWord from a player
-                {
-                    Logger.Log($"Got a new word from a client");
-                    DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
-                        $"{LD.MyKeywordIs} {chatUpSpark.ClientWord_KeyWord}");
-                    int relPlayerIndex = DataBase.GameData.MovingPlayerIndex;
-                    DataBase.GameData.IncrementProgress();
-                    DataBase.EnqueueGameWordData(DataBase.GameData.Progress, relPlayerIndex,
-                        chatUpSpark.ClientWord_KeyWord);
-                }
-                else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameCharge) // Got a charge from a player
-                {
-                    
-                    int chargedPlayerIndex = DataBase.GameData.GetPlayerIndexByName(chatUpSpark.ClientCharge_UserName);
-                    int chargePlayerIndex = DataBase.GameData.GetPlayerIndexByUserId(UserId);
-                    DataBase.GameData.ChargeList[chargePlayerIndex] = chargedPlayerIndex;
-                    DataBase.GameData.IncrementProgress();
-                    int newProgress = DataBase.GameData.Progress;
-                    if (!DataBase.GameData.IsFinalCharge()) 
-                    {
-                        Logger.Log($"Got a charge from a client");
                         DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
-                            $"{LD.MyChargeIs} {chatUpSpark.ClientCharge_UserName}");
-                        DataBase.EnqueueGameChargeData(newProgress, chargedPlayerIndex);
+                            chatUpSpark.ChatMessage_Text);
                     }
-                    else // is final charge
+                
+                    if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameStart)
                     {
-                        Logger.Log("Got FINAL charge from a client");
-                        string msg = DataBase.GameData.CalculateResult();
-                        DataBase.EnqueueChatMessageFrom(DataBase.ServerUserId, DateTime.Now.ToString("HH:mm"), msg);
-                        DataBase.EnqueueGameSummaryData(newProgress, DataBase.GameData.Endresult, DataBase.GameData.ImposterPlayerId);
+                        DataBase.GameData.Reset();
+                        if (DataBase.GameData.CanStart())
+                        {
+                            DataBase.GameData.Start();
+                            DataBase.EnqueueChatMessageFrom(DataBase.ServerUserId, DateTime.Now.ToString("HH:mm"),
+                                LD.NewGameStarts);
+                            DataBase.EnqueueGameStartData(DataBase.GameData.PlayerCount, DataBase.GameData.MovingPlayerIndex,
+                                DataBase.GameData.Progress, DataBase.GameData.SearchWord, DataBase.GameData.ImposterPlayerId);
+                        } 
+                        else
+                        {
+                            Logger.Log($"Can not start a game.");
+                        }
+                    }
+                    else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.MatchStart)
+                    {
+                        DataBase.ResetAllUserScores();
+                        Logger.Log($"All user files were reset. Setting back the score.");
+                    
+                        DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
+                            LD.ANewMatchStarts);
+                    
+                        /* Notify the other clients that a new match starts with 0 points,
+                         * otherwise these clients would show old scores for a short time.
+                         */
+                        DataBase.EnqueueMatchData();
+                    }
+                    else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameWord) // Got a new KeyWord from a player
+                    {
+                        Logger.Log($"Got a new word from a client");
+                        DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
+                            $"{LD.MyKeywordIs} {chatUpSpark.ClientWord_KeyWord}");
+                        int relPlayerIndex = DataBase.GameData.MovingPlayerIndex;
+                        DataBase.GameData.IncrementProgress();
+                        DataBase.EnqueueGameWordData(DataBase.GameData.Progress, relPlayerIndex,
+                            chatUpSpark.ClientWord_KeyWord);
+                    }
+                    else if (chatUpSpark.ClientAction == ClientChatThreadActionHelper.GameCharge) // Got a charge from a player
+                    {
+                    
+                        int chargedPlayerIndex = DataBase.GameData.GetPlayerIndexByName(chatUpSpark.ClientCharge_UserName);
+                        int chargePlayerIndex = DataBase.GameData.GetPlayerIndexByUserId(UserId);
+                        DataBase.GameData.ChargeList[chargePlayerIndex] = chargedPlayerIndex;
+                        DataBase.GameData.IncrementProgress();
+                        int newProgress = DataBase.GameData.Progress;
+                        if (!DataBase.GameData.IsFinalCharge()) 
+                        {
+                            Logger.Log($"Got a charge from a client");
+                            DataBase.EnqueueChatMessageFrom(UserId, DateTime.Now.ToString("HH:mm"),
+                                $"{LD.MyChargeIs} {chatUpSpark.ClientCharge_UserName}");
+                            DataBase.EnqueueGameChargeData(newProgress, chargedPlayerIndex);
+                        }
+                        else // is final charge
+                        {
+                            Logger.Log("Got FINAL charge from a client");
+                            string msg = DataBase.GameData.CalculateResult();
+                            DataBase.EnqueueChatMessageFrom(DataBase.ServerUserId, DateTime.Now.ToString("HH:mm"), msg);
+                            DataBase.EnqueueGameSummaryData(newProgress, DataBase.GameData.Endresult, DataBase.GameData.ImposterPlayerId);
+                        }
                     }
                 }
             }
