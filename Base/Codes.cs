@@ -25,20 +25,6 @@ public class ServerActionHelper
     public const byte TechnicalIssue = 6;
 }
 
-/// <summary>
-/// The server's names for the ServerActionHelper values.
-/// </summary>
-public class ThreadServerActions
-{
-    public const byte NoAction = ServerActionHelper.Idle;
-    public const byte StartNetworkGame = ServerActionHelper.GameStart;
-    public const byte SendKeyword = ServerActionHelper.GameWord;
-    public const byte SendCharge = ServerActionHelper.GameCharge;
-    public const byte SendSummary = ServerActionHelper.GameSummary;
-    public const byte StartScoreMatch = ServerActionHelper.MatchStart;
-    public const byte TechnicalIssue = ServerActionHelper.TechnicalIssue;
-}
-
 public class ClientChatThreadActionHelper
 {
     public const byte GameStart = 1;

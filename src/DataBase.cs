@@ -302,7 +302,7 @@ namespace Server
                 {
                     // The action is cleared before the shared data is written and set afterwards,
                     // so the user thread reads the fields only once they are complete.
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.GameStartData.PlayerCount = playerCount;
                         userThread.GameStartData.MovingPlayerIndex = movingPlayerIndex;
@@ -311,7 +311,7 @@ namespace Server
                         userThread.GameStartData.IsThisClientTheImposter = userThread.UserId == imposterPlayerId ? (byte)1 : (byte)0;
                         userThread.GameStartData.SearchWord = searchWord;
                     }
-                    userThread.ServerAction = ThreadServerActions.StartNetworkGame;
+                    userThread.ServerAction = ServerActionHelper.GameStart;
                 }
             }
         }
@@ -321,13 +321,13 @@ namespace Server
             {
                 foreach (ServerChatThread userThread in ChatThreads)
                 {
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.GameWordData.NewProgress = newProgress;
                         userThread.GameWordData.RelatedPlayerIndex = lastPlayerIndex;
                         userThread.GameWordData.Keyword = lastPlayerKeyword;
                     }
-                    userThread.ServerAction = ThreadServerActions.SendKeyword;
+                    userThread.ServerAction = ServerActionHelper.GameWord;
 
                 }
             }
@@ -338,12 +338,12 @@ namespace Server
             {
                 foreach (ServerChatThread userThread in ChatThreads)
                 {
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.GameChargeData.NewProgress = newProgress;
                         userThread.GameChargeData.ChargedPlayerIndex = lastVotedPlayerIndex;
                     }
-                    userThread.ServerAction = ThreadServerActions.SendCharge;
+                    userThread.ServerAction = ServerActionHelper.GameCharge;
                 }
             }
         }
@@ -353,7 +353,7 @@ namespace Server
             {
                 foreach (ServerChatThread userThread in ChatThreads)
                 {
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.GameSummaryData.NewProgress = newProgress;
                         userThread.GameSummaryData.EndResult = endResult;
@@ -379,7 +379,7 @@ namespace Server
                         userThread.GameSummaryData.Payoff = payoff;
                         userThread.GameSummaryData.Score = UserFileTable[userThread.UserId].Score;
                     }
-                    userThread.ServerAction = ThreadServerActions.SendSummary;
+                    userThread.ServerAction = ServerActionHelper.GameSummary;
                 }
             }
         }
@@ -389,11 +389,11 @@ namespace Server
             {
                 foreach (ServerChatThread userThread in ChatThreads)
                 {
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.MatchStartData.Score = 0;
                     }
-                    userThread.ServerAction = ThreadServerActions.StartScoreMatch;
+                    userThread.ServerAction = ServerActionHelper.MatchStart;
                 }
             }
         }
@@ -403,11 +403,11 @@ namespace Server
             {
                 foreach (ServerChatThread userThread in ChatThreads)
                 {
-                    userThread.ServerAction = ThreadServerActions.NoAction;
+                    userThread.ServerAction = ServerActionHelper.Idle;
                     {
                         userThread.TechnicalIssueData.Info = technicalIssueInfo;
                     }
-                    userThread.ServerAction = ThreadServerActions.TechnicalIssue;
+                    userThread.ServerAction = ServerActionHelper.TechnicalIssue;
                 }
             }
         }

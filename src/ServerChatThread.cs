@@ -81,14 +81,14 @@ public class ServerChatThread : UserThread
                         chatDownSpark.GameWord_NewProgress = GameWordData.NewProgress;
                         chatDownSpark.GameWord_RelatedPlayerIndex = GameWordData.RelatedPlayerIndex;
                         chatDownSpark.GameWord_Keyword = GameWordData.Keyword;
-                        ServerAction = 0;
+                        ServerAction = ServerActionHelper.Idle;
                     }
                     else if (ServerAction == ServerActionHelper.GameCharge)
                     {
                         chatDownSpark.ServerAction = ServerAction;
                         chatDownSpark.GameCharge_NewProgress = GameChargeData.NewProgress;
                         chatDownSpark.GameCharge_ChargedPlayerIndex = GameChargeData.ChargedPlayerIndex;
-                        ServerAction = 0;
+                        ServerAction = ServerActionHelper.Idle;
                     }
                     else if (ServerAction == ServerActionHelper.GameSummary)
                     {
@@ -97,19 +97,19 @@ public class ServerChatThread : UserThread
                         chatDownSpark.GameSummary_EndResult = GameSummaryData.EndResult;
                         chatDownSpark.GameSummary_Payoff = GameSummaryData.Payoff;
                         chatDownSpark.GameSummary_Score = GameSummaryData.Score;
-                        ServerAction = 0;
+                        ServerAction = ServerActionHelper.Idle;
                     }
                     else if (ServerAction == ServerActionHelper.MatchStart)
                     {
                         chatDownSpark.ServerAction = ServerAction;
                         chatDownSpark.MatchStart_Score = MatchStartData.Score;
-                        ServerAction = 0;
+                        ServerAction = ServerActionHelper.Idle;
                     }
                     else if (ServerAction == ServerActionHelper.TechnicalIssue)
                     {
                         chatDownSpark.ServerAction = ServerAction;
                         chatDownSpark.TechnicalIssue_Code = TechnicalIssueData.Info;
-                        ServerAction = 0;
+                        ServerAction = ServerActionHelper.Idle;
                     }
                 }
 
