@@ -8,10 +8,10 @@ public class AnalyzeResult
 {
     public string Text;
     /// <summary>
-    /// The code of the first SocketException in the chain, e.g. 10054 for a connection reset by
-    /// the peer; 0 when there is none.
+    /// The code of the first SocketException in the chain, e.g. ConnectionReset when the peer
+    /// closed the connection; Success when there is none.
     /// </summary>
-    public int SocketErrorCode;
+    public SocketError SocketErrorCode;
 }
 
 public class ExceptionAnalyzer
@@ -27,8 +27,8 @@ public class ExceptionAnalyzer
         {
             text.AppendLine($"{exception.GetType().FullName}: {exception.Message}");
             text.AppendLine(exception.StackTrace);
-            if (exception is SocketException socketException && result.SocketErrorCode == 0)
-                result.SocketErrorCode = (int)socketException.SocketErrorCode;
+            if (exception is SocketException socketException && result.SocketErrorCode == SocketError.Success)
+                result.SocketErrorCode = socketException.SocketErrorCode;
         }
         result.Text = text.ToString();
         return result;

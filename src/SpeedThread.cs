@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Threading;
 using Base;
 
@@ -63,7 +64,7 @@ public class SpeedThread : UserThread
         catch (Exception e)
         {
             AnalyzeResult analyzeResult = ExceptionAnalyzer.Analyze(e);
-            if (analyzeResult.SocketErrorCode == 10054)
+            if (analyzeResult.SocketErrorCode == SocketError.ConnectionReset)
             {
                 Logger.Log("The SpeedThread ended due to an accepted IOException. Possible cause: The client app may have been closed.");
             }
