@@ -24,7 +24,7 @@ public class SpeedThread : UserThread
         {
             Logger.Log("Begin SpeedThreadFunction");
 
-            int sparkSize = 0;
+            int downSparkNumber = 0;
             int sparkCounter = 0;
 
             bool running = true;
@@ -39,14 +39,12 @@ public class SpeedThread : UserThread
                 sparkCounter++;
 
                 SpeedDownSpark speedDownSpark = new SpeedDownSpark();
-                speedDownSpark.Number = sparkSize;
+                speedDownSpark.Number = downSparkNumber;
                 speedDownSpark.SparkSize = fromClient.SparkSize;
 
                 if (fromClient.IsFinal != 0)
                 {
                     running = false;
-                        
-                    double sparkRate = NetworkMetricCalculator.GetSparkRate(fromClient.DeltaTicks, fromClient.Number);
 
                     CheckPassed = fromClient.CheckPassed == 1;
                     streamContext.PreventDisposal = CheckPassed;
@@ -58,7 +56,7 @@ public class SpeedThread : UserThread
                     
                 streamContext.Write(speedDownSpark);
 
-                sparkSize++;
+                downSparkNumber++;
             }
         }
         catch (Exception e)
