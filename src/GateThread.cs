@@ -47,7 +47,7 @@ public class GateThread
             
             TcpClient tcpClient = TcpListener.AcceptTcpClient();
             var serverCert = ServerCert.ServerCertObject;
-            StreamContext? streamContext = null;
+            StreamContext streamContext = null;
             try
             {
                 Logger.Log("Open stream context.");
@@ -113,8 +113,7 @@ public class GateThread
             }
             catch (Exception e)
             {
-                AnalyzeResult ar = ExceptionAnalyzer.Analyze(e);
-                Logger.Log(ar.Text);
+                Logger.Log(ExceptionAnalyzer.Analyze(e).Text);
             }
             finally
             {
