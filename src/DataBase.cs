@@ -24,8 +24,8 @@ namespace Server
         /// These are lazy views over the UserThreads values; each enumeration sees the threads
         /// present at that moment, so callers iterate them under SyncObject.
         /// </summary>
-        private static IEnumerable<ServerChatThread> ChatThreads = UserThreads?.Values?.OfType<ServerChatThread>() ?? Enumerable.Empty<ServerChatThread>();
-        private static IEnumerable<SpeedThread> SpeedThreads = UserThreads?.Values?.OfType<SpeedThread>() ?? Enumerable.Empty<SpeedThread>();
+        private static IEnumerable<ServerChatThread> ChatThreads = UserThreads.Values.OfType<ServerChatThread>();
+        private static IEnumerable<SpeedThread> SpeedThreads = UserThreads.Values.OfType<SpeedThread>();
         private static Dictionary<long, string> UserId_UserName = new();
         private static Dictionary<string, string> Keywords = new();
         public static ServerGameData GameData = new();
