@@ -438,14 +438,14 @@ namespace Server
         {
             lock (SyncObject)
             {
-                ServerChatThread ServerChatThreadInstance = new ServerChatThread();
-                ServerChatThreadInstance.UserId = userId;
-                ServerChatThreadInstance.StreamContext = streamContext;
-                ServerChatThreadInstance.Thread.Name = "user" + userId; // change to see the name in the threads panel
-                ServerChatThreadInstance.Thread.Start();
+                ServerChatThread serverChatThread = new ServerChatThread();
+                serverChatThread.UserId = userId;
+                serverChatThread.StreamContext = streamContext;
+                serverChatThread.Thread.Name = "user" + userId; // change to see the name in the threads panel
+                serverChatThread.Thread.Start();
                 // Add throws if this user already has a thread, after the new thread has already
                 // been started.
-                UserThreads.Add(userId, ServerChatThreadInstance);
+                UserThreads.Add(userId, serverChatThread);
                 Logger.Log($"A Chat-UserThread started and was added to the UserThread table. Requesting user is {userId}.");
                 Logger.Log($"The UserTable now has a size of {UserThreads.Count}.");
             }
@@ -533,7 +533,7 @@ namespace Server
         public int MovingPlayerIndex = 0;
         public int ImposterPlayerIndex = 0;
         public bool IsStarted = false;
-        public byte Endresult = 0;
+        public byte EndResult = 0;
 
         /// <summary>
         /// Valid only after Start has filled PlayerIds.
@@ -558,7 +558,7 @@ namespace Server
             SearchWord = "";
             ImposterPlayerIndex = 0;
             IsStarted = false;
-            Endresult = 0;
+            EndResult = 0;
         }
         public void Start()
         {
@@ -581,7 +581,7 @@ namespace Server
             // player.
             ImposterPlayerIndex = Random.Shared.Next(PlayerCount); // random
             SearchWord = DataBase.GetRandomSearchWord();
-            Endresult = 0;
+            EndResult = 0;
             IsStarted = true;
 
             Logger.Log("PlayerIds: " + string.Join(",", PlayerIds));
@@ -631,7 +631,7 @@ namespace Server
         }
         public string CalculateResult()
         {
-            string result = Base.LD.VotingResult + ": ";
+            string result = LD.VotingResult + ": ";
 
             // calculate the sorted voting result list
             List<int> votingResultList = new();
@@ -652,11 +652,11 @@ namespace Server
             // A strict majority for the impostor means insiders win, fewer votes means the
             // impostor wins, and a tie is a draw.
             if (imposterVotes > bestOtherVotes)
-                Endresult = 1;
+                EndResult = 1;
             else if (imposterVotes < bestOtherVotes)
-                Endresult = 2;
+                EndResult = 2;
             else
-                Endresult = 3;
+                EndResult = 3;
 
             // who got how much votes?
             string votingResult = string.Join(" ",
@@ -667,11 +667,11 @@ namespace Server
             string imposterPlayerName = GetUserNameByPlayerIndex(ImposterPlayerIndex);
             result += $"{ LD.TheImposterIs} {imposterPlayerName}. ";
             result += $"{ LD.TheSearchWordWas} {SearchWord}. ";
-            if (Endresult == 1)
+            if (EndResult == 1)
                 result += $"{ LD.InsidersWin}";
-            else if (Endresult == 2)
+            else if (EndResult == 2)
                 result += $"{ LD.ImposterWins}";
-            else if (Endresult == 3)
+            else if (EndResult == 3)
                 result += $"{ LD.ItsADraw}";
 
 

@@ -201,7 +201,7 @@ public class ServerChatThread : UserThread
                             Logger.Log("Got FINAL charge from a client");
                             string msg = DataBase.GameData.CalculateResult();
                             DataBase.EnqueueChatMessageFrom(DataBase.ServerUserId, DateTime.Now.ToString("HH:mm"), msg);
-                            DataBase.EnqueueGameSummaryData(newProgress, DataBase.GameData.Endresult, DataBase.GameData.ImposterPlayerId);
+                            DataBase.EnqueueGameSummaryData(newProgress, DataBase.GameData.EndResult, DataBase.GameData.ImposterPlayerId);
                         }
                     }
                 }
