@@ -7,7 +7,7 @@ public class NetworkMetricCalculator
     /// <summary>
     /// Sparks per second for the number of sparks sent in the time of deltaTicks.
     /// </summary>
-    public static double GetSparkRate(long deltaTicks, int number)
+    private static double GetSparkRate(long deltaTicks, int number)
     {
         return number / TimeSpan.FromTicks(deltaTicks).TotalSeconds;
     }
